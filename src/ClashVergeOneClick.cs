@@ -10,6 +10,7 @@ internal static class ClashVergeOneClick {
     private const string ProfileId = "oneclick-local";
     private const string ProfileFileName = "oneclick-profile.yaml";
     private const string ProfileName = "已配置网络";
+    private const string ExistingConfigMessage = "检测到这台电脑已有 Clash Verge 配置。为避免覆盖原有设置，本安装器已停止。";
 
     [STAThread]
     private static void Main() {
@@ -27,6 +28,9 @@ internal static class ClashVergeOneClick {
 
         string work = Path.Combine(Path.GetTempPath(), "ClashVergeOneClick_" + Guid.NewGuid().ToString("N"));
         try {
+            if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppDataFolder, "profiles.yaml"))) {
+                throw new InvalidOperationException(ExistingConfigMessage);
+            }
             Directory.CreateDirectory(work);
             string setup = Path.Combine(work, "Clash.Verge_2.5.1_x64-setup.exe");
             string profile = Path.Combine(work, "profile.yaml");
@@ -83,7 +87,7 @@ internal static class ClashVergeOneClick {
 
         if (File.Exists(profilesPath)) {
             throw new InvalidOperationException(
-                "检测到这台电脑已有 Clash Verge 配置。为避免覆盖原有设置，本安装器已停止。"
+                ExistingConfigMessage
             );
         }
 
